@@ -14,6 +14,8 @@ using HarmonyLib;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(HeadBreakerMod.Core), "HeadBreakerMod", "1.5.1", "HeadBreakerMod developers")]
+
 namespace HeadBreakerMod
 {
     public partial class Core : MelonMod
