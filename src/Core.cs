@@ -729,13 +729,13 @@ namespace HeadBreakerMod
                         {
                             // A hand that is grabbing anything is not counted as a fist. A hand
                             // holding a sharp item sets slash immunity instead.
-                            if (isLeftFist && (track.isGrabbedByLeft || leftIsGrabbing)) continue;
-                            if (isRightFist && (track.isGrabbedByRight || rightIsGrabbing)) continue;
                             if ((isLeftFist && leftHoldingSharp) || (isRightFist && rightHoldingSharp))
                             {
                                 track.slashImmunityUntil = now + SLASH_IMMUNITY_DURATION;
                                 return;
                             }
+                            if (isLeftFist && (track.isGrabbedByLeft || leftIsGrabbing)) continue;
+                            if (isRightFist && (track.isGrabbedByRight || rightIsGrabbing)) continue;
 
                             float fistBounceSpeed = isLeftFist ? leftHandVelocity.magnitude : rightHandVelocity.magnitude;
                             if (fistBounceSpeed >= Cfg.FastLightMinSpeed && headDeceleration >= Cfg.FastLightMinDelta)
