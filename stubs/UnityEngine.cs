@@ -413,8 +413,25 @@ namespace UnityEngine
 
     public sealed class Rigidbody : Component
     {
-        public Vector3 velocity;
+        /// <summary>
+        /// As in Unity, a body that stops falls asleep only after staying still for a moment.
+        /// </summary>
+        private const float SLEEP_DELAY = 0.1f;
+
+        private Vector3 currentVelocity;
+        private float lastMovingTime = float.NegativeInfinity;
+
         public bool isKinematic;
+
+        public Vector3 velocity
+        {
+            get => currentVelocity;
+            set
+            {
+                currentVelocity = value;
+                if (value.sqrMagnitude > 0.0f) lastMovingTime = Time.time;
+            }
+        }
 
         public Vector3 worldCenterOfMass => transform.position;
 
@@ -428,10 +445,11 @@ namespace UnityEngine
         /// </summary>
         public Vector3 GetPointVelocity(Vector3 worldPoint) => velocity;
 
-        public bool IsSleeping() => velocity.sqrMagnitude == 0.0f;
+        public bool IsSleeping() => currentVelocity.sqrMagnitude == 0.0f && Time.time - lastMovingTime >= SLEEP_DELAY;
 
         public void WakeUp()
         {
+            lastMovingTime = Time.time;
         }
     }
 

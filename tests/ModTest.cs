@@ -1,0 +1,132 @@
+using System;
+using System.IO;
+using Example;
+using Il2CppActiveRagdoll;
+using Il2CppHurricaneVR.Framework.Core;
+using MelonLoader;
+using UnityEngine;
+using Xunit;
+
+// The mod and its Harmony patches are process-wide, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace HeadBreakerMod.Tests
+{
+    /// <summary>
+    /// Loads the mod once for the whole run, as the loader does, and gives each test the default
+    /// settings back through the preferences file and the mod's log.
+    /// </summary>
+    public abstract class ModTest : IDisposable
+    {
+        protected static readonly string CfgPath = Path.Combine("UserData", "MelonPreferences.cfg");
+        protected static readonly MelonMod Mod;
+        protected static readonly string LoadLog;
+        private static readonly string defaultCfg;
+
+        private readonly TextWriter console = Console.Out;
+        private readonly StringWriter log = new StringWriter();
+
+        static ModTest()
+        {
+            if (File.Exists(CfgPath)) File.Delete(CfgPath);
+            StringWriter loadLog = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(loadLog);
+            Mod = Loader.LoadMod(Path.Combine(AppContext.BaseDirectory, "HeadBreakerMod.dll"));
+            Console.SetOut(console);
+            LoadLog = loadLog.ToString();
+            defaultCfg = File.ReadAllText(CfgPath);
+        }
+
+        protected ModTest()
+        {
+            File.WriteAllText(CfgPath, defaultCfg);
+            MelonPreferences.Load();
+            Console.SetOut(log);
+        }
+
+        public void Dispose()
+        {
+            Console.SetOut(console);
+        }
+
+        protected string Log => log.ToString();
+
+        /// <summary>
+        /// Changes settings and saves them, which has the mod take them up.
+        /// </summary>
+        protected static void Set(Action change)
+        {
+            change();
+            MelonPreferences.Save();
+        }
+
+        /// <summary>
+        /// A level past its first enemy scan and the enemy's spawn grace.
+        /// </summary>
+        protected static Level Ready(string sceneName = "ExampleLevel")
+        {
+            Level level = new Level(Mod, sceneName);
+            level.Step(35);
+            return level;
+        }
+
+        protected static GameObject Item(Level level, string name, Vector3 position)
+        {
+            GameObject item = level.Create(name, position);
+            item.AddComponent<BoxCollider>().size = new Vector3(0.1f, 0.1f, 0.1f);
+            item.AddComponent<Rigidbody>();
+            item.AddComponent<HVRGrabbable>();
+            return item;
+        }
+
+        /// <summary>
+        /// An item in the right hand, which is given a step to take it.
+        /// </summary>
+        protected static Collider Held(Level level, string name, Vector3 position)
+        {
+            GameObject item = Item(level, name, position);
+            level.RightHand.GrabbedTarget = item.GetComponent<HVRGrabbable>();
+            level.Step();
+            return item.GetComponent<Collider>();
+        }
+
+        /// <summary>
+        /// After waiting, the bodies (the head first) fly at speed toward the wall for two steps,
+        /// and the wall stops them with the head's centre 0.1 m from its face.
+        /// </summary>
+        protected static void Smash(Level level, float speed, int wait, params Rigidbody[] bodies)
+        {
+            level.Step(wait);
+            Vector3 shift = new Vector3(0.9f - 2.0f * speed * Time.fixedDeltaTime - bodies[0].transform.position.x, 0.0f, 0.0f);
+            foreach (Rigidbody body in bodies)
+                body.transform.position += shift;
+            level.Step();
+            Vector3 velocity = new Vector3(speed, 0.0f, 0.0f);
+            level.Move(velocity, bodies);
+            level.Move(velocity, bodies);
+            level.Move(Vector3.zero, bodies);
+        }
+
+        /// <summary>
+        /// The game reporting a hit on the head: other moving at speed along +x into it.
+        /// </summary>
+        protected static void Hit(Enemy enemy, Collider other, float speed, StickHealth.DamageType type = StickHealth.DamageType.Blunt, float damage = 0.0f)
+        {
+            Hit(enemy, other, speed, type, damage, enemy.Head.GetComponent<ColliderBridge>(), enemy.Head.transform.position);
+        }
+
+        protected static void Hit(Enemy enemy, Collider other, float speed, StickHealth.DamageType type, float damage, ColliderBridge bridge, Vector3 contactPoint)
+        {
+            ContactPoint contact = new ContactPoint(contactPoint, new Vector3(-1.0f, 0.0f, 0.0f));
+            enemy.Health.HitDetected(damage, new Collision(other, new Vector3(speed, 0.0f, 0.0f), contact), bridge, type, contact);
+        }
+
+        protected static void Kick(Enemy enemy, GameObject part)
+        {
+            part.GetComponent<ColliderBridge>().KickedByPlayer(5.0f, part.transform.position, new Vector3(1.0f, 0.0f, 0.0f));
+        }
+
+        protected static Core.EnemyHeadTrack Track(Enemy enemy) => Core.Instance.GetOrCreateTrack(enemy.Health);
+    }
+}
