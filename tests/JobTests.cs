@@ -42,13 +42,13 @@ namespace HeadBreakerMod.Tests
             MelonPreferences.Load();
 
             Level level = Ready();
-            Kick(level.FirstEnemy, level.FirstEnemy.Head);
+            Kick(level.FirstEnemy.Head);
             Assert.False(level.FirstEnemy.HeadSlice.fractured);
 
             File.WriteAllText(CfgPath, Regex.Replace(File.ReadAllText(CfgPath), "(?m)^Enabled = false", "Enabled = true"));
             MelonPreferences.Load();
             level.Step(13);
-            Kick(level.FirstEnemy, level.FirstEnemy.Head);
+            Kick(level.FirstEnemy.Head);
             Assert.True(level.FirstEnemy.HeadSlice.fractured);
         }
 
@@ -203,13 +203,7 @@ namespace HeadBreakerMod.Tests
         public void ThePlayersHeadClosingFastOnAnEnemyHeadIsAHeadbuttThatPushesIt()
         {
             Level level = Ready();
-            level.PlayerHead.position = headPos + new Vector3(-0.35f, 0.0f, 0.0f);
-            level.Step();
-            for (int i = 0; i < 3; i++)
-            {
-                level.PlayerHead.position += new Vector3(0.06f, 0.0f, 0.0f);
-                level.Step();
-            }
+            Headbutt(level);
 
             Assert.Contains("Слабый удар #1/4 (PlayerHeadbutt)", Log);
             Assert.True(level.FirstEnemy.HeadRb.velocity.x >= 1.5f);
@@ -219,7 +213,7 @@ namespace HeadBreakerMod.Tests
         public void OneKickOnTheHeadBreaksIt()
         {
             Level level = Ready();
-            Kick(level.FirstEnemy, level.FirstEnemy.Head);
+            Kick(level.FirstEnemy.Head);
 
             Assert.Contains("KickHeadHit (Пинок #1/1", Log);
             Assert.True(level.FirstEnemy.HeadSlice.fractured);
@@ -291,7 +285,7 @@ namespace HeadBreakerMod.Tests
             Enemy enemy = level.FirstEnemy;
             // Gore from earlier breaks is gone after 2 s.
             level.Step(105);
-            Kick(enemy, enemy.Head);
+            Kick(enemy.Head);
 
             Assert.True(enemy.HeadSlice.fractured);
             Assert.True(enemy.Jaw.GetComponent<Il2Cpp.SliceOnInputCustom>().fractured);

@@ -122,10 +122,29 @@ namespace HeadBreakerMod.Tests
             enemy.Health.HitDetected(damage, new Collision(other, new Vector3(speed, 0.0f, 0.0f), contact), bridge, type, contact);
         }
 
-        protected static void Kick(Enemy enemy, GameObject part)
+        /// <summary>
+        /// The player's head closes on the first enemy's head at 3 m/s from 0.35 m to 0.17 m.
+        /// </summary>
+        protected static void Headbutt(Level level)
         {
-            part.GetComponent<ColliderBridge>().KickedByPlayer(5.0f, part.transform.position, new Vector3(1.0f, 0.0f, 0.0f));
+            level.PlayerHead.position = level.FirstEnemy.Head.transform.position + new Vector3(-0.35f, 0.0f, 0.0f);
+            level.Step();
+            for (int i = 0; i < 3; i++)
+            {
+                level.PlayerHead.position += new Vector3(0.06f, 0.0f, 0.0f);
+                level.Step();
+            }
         }
+
+        /// <summary>
+        /// The game reporting a kick on this part, landing at position.
+        /// </summary>
+        protected static void Kick(GameObject part, Vector3 position)
+        {
+            part.GetComponent<ColliderBridge>().KickedByPlayer(5.0f, position, new Vector3(1.0f, 0.0f, 0.0f));
+        }
+
+        protected static void Kick(GameObject part) => Kick(part, part.transform.position);
 
         protected static Core.EnemyHeadTrack Track(Enemy enemy) => Core.Instance.GetOrCreateTrack(enemy.Health);
     }
