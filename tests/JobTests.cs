@@ -114,10 +114,7 @@ namespace HeadBreakerMod.Tests
         {
             Set(() =>
             {
-                Cfg.HeavyWeaponChance1st.Value = 0.0f;
-                Cfg.HeavyWeaponChance2nd.Value = 0.0f;
-                Cfg.HeavyWeaponBaseChance.Value = 0.0f;
-                Cfg.HeavyWeaponChanceAddPerHit.Value = 0.0f;
+                NoHeavyChance();
                 Cfg.LightHitTraumaMin.Value = 0.0f;
                 Cfg.LightHitTraumaMax.Value = 0.0f;
                 Cfg.LightHitChanceAddPerHit.Value = 0.0f;
@@ -185,16 +182,7 @@ namespace HeadBreakerMod.Tests
         public void AStockSwungByTheHandHoldingItIsALightHit()
         {
             Level level = Ready();
-            GameObject rifle = Item(level, "Rifle", headPos + new Vector3(-0.6f, 0.0f, 0.0f));
-            GameObject stock = level.Create("Stock", headPos + new Vector3(-0.15f, 0.0f, 0.0f), rifle.transform);
-            stock.AddComponent<BoxCollider>().size = new Vector3(0.1f, 0.1f, 0.1f);
-            level.RightHand.transform.position = rifle.transform.position;
-            level.RightHand.GrabbedTarget = rifle.GetComponent<Il2CppHurricaneVR.Framework.Core.HVRGrabbable>();
-            level.Step();
-
-            level.RightHandRb.velocity = new Vector3(6.0f, 0.0f, 0.0f);
-            level.FirstEnemy.HeadRb.velocity = new Vector3(3.0f, 0.0f, 0.0f);
-            level.Step();
+            SwingPart(level, "Rifle", "Stock");
 
             Assert.Contains("Слабый удар #1/4 (ButtstockOrGrip)", Log);
         }
@@ -222,13 +210,7 @@ namespace HeadBreakerMod.Tests
         [Fact]
         public void SlashesStopBluntCountingForALittleWhileAndBulletsAreIgnored()
         {
-            Set(() =>
-            {
-                Cfg.HeavyWeaponChance1st.Value = 0.0f;
-                Cfg.HeavyWeaponChance2nd.Value = 0.0f;
-                Cfg.HeavyWeaponBaseChance.Value = 0.0f;
-                Cfg.HeavyWeaponChanceAddPerHit.Value = 0.0f;
-            });
+            Set(NoHeavyChance);
             Level level = Ready();
             Enemy enemy = level.FirstEnemy;
             Collider hammer = Held(level, "Hammer", headPos + new Vector3(-0.15f, 0.0f, 0.0f));
@@ -258,8 +240,7 @@ namespace HeadBreakerMod.Tests
                 Set(() =>
                 {
                     Cfg.EnableCombinedDamage.Value = combined;
-                    Cfg.HeavyWeaponChance1st.Value = 0.0f;
-                    Cfg.HeavyWeaponBaseChance.Value = 0.0f;
+                    NoHeavyChance();
                     Cfg.LightHitTraumaMin.Value = 0.3f;
                     Cfg.LightHitTraumaMax.Value = 0.3f;
                     Cfg.LightHitChanceAddPerHit.Value = 0.0f;

@@ -62,6 +62,17 @@ namespace HeadBreakerMod.Tests
         }
 
         /// <summary>
+        /// Heavy hits roll no chance, so only their count or the trauma can break a head.
+        /// </summary>
+        protected static void NoHeavyChance()
+        {
+            Cfg.HeavyWeaponChance1st.Value = 0.0f;
+            Cfg.HeavyWeaponChance2nd.Value = 0.0f;
+            Cfg.HeavyWeaponBaseChance.Value = 0.0f;
+            Cfg.HeavyWeaponChanceAddPerHit.Value = 0.0f;
+        }
+
+        /// <summary>
         /// A level past its first enemy scan and the enemy's spawn grace.
         /// </summary>
         protected static Level Ready(string sceneName = "ExampleLevel")
@@ -89,6 +100,25 @@ namespace HeadBreakerMod.Tests
             level.RightHand.GrabbedTarget = item.GetComponent<HVRGrabbable>();
             level.Step();
             return item.GetComponent<Collider>();
+        }
+
+        /// <summary>
+        /// The right hand holds an item by its root, 0.6 m from the head, and swings it at 6 m/s,
+        /// so that the item's part knocks the head to 3 m/s.
+        /// </summary>
+        protected static void SwingPart(Level level, string rootName, string partName)
+        {
+            Vector3 head = level.FirstEnemy.Head.transform.position;
+            GameObject root = Item(level, rootName, head + new Vector3(-0.6f, 0.0f, 0.0f));
+            GameObject part = level.Create(partName, head + new Vector3(-0.15f, 0.0f, 0.0f), root.transform);
+            part.AddComponent<BoxCollider>().size = new Vector3(0.1f, 0.1f, 0.1f);
+            level.RightHand.transform.position = root.transform.position;
+            level.RightHand.GrabbedTarget = root.GetComponent<HVRGrabbable>();
+            level.Step();
+
+            level.RightHandRb.velocity = new Vector3(6.0f, 0.0f, 0.0f);
+            level.FirstEnemy.HeadRb.velocity = new Vector3(3.0f, 0.0f, 0.0f);
+            level.Step();
         }
 
         /// <summary>

@@ -104,12 +104,10 @@ namespace HeadBreakerMod.Tests
             {
                 Set(() =>
                 {
+                    NoHeavyChance();
                     Cfg.HeavyWeaponMaxHits.Value = maxHits;
-                    Cfg.HeavyWeaponChance1st.Value = 0.0f;
                     Cfg.HeavyWeaponChance2nd.Value = 1.0f;
                     Cfg.HeavyWeaponChance3rd.Value = 0.0f;
-                    Cfg.HeavyWeaponBaseChance.Value = 0.0f;
-                    Cfg.HeavyWeaponChanceAddPerHit.Value = 0.0f;
                     Cfg.HeavyWeaponTraumaBonus.Value = 0.0f;
                 });
                 Level level = Ready();
@@ -149,11 +147,7 @@ namespace HeadBreakerMod.Tests
         [Fact]
         public void AHeadHitIsDecidedByTheBridgeElseByTheNearestBodyPart()
         {
-            Set(() =>
-            {
-                Cfg.HeavyWeaponChance1st.Value = 0.0f;
-                Cfg.HeavyWeaponBaseChance.Value = 0.0f;
-            });
+            Set(NoHeavyChance);
             Level level = Ready();
             Enemy enemy = level.FirstEnemy;
             ColliderBridge torso = enemy.Health.transform.Find("Torso").GetComponent<ColliderBridge>();
@@ -174,8 +168,7 @@ namespace HeadBreakerMod.Tests
             {
                 Cfg.WallSmashChance1st.Value = 0.0f;
                 Cfg.WallSmashBaseChance.Value = 0.0f;
-                Cfg.HeavyWeaponChance1st.Value = 0.0f;
-                Cfg.HeavyWeaponBaseChance.Value = 0.0f;
+                NoHeavyChance();
             });
             Level level = Ready();
             Enemy enemy = level.FirstEnemy;
@@ -214,16 +207,7 @@ namespace HeadBreakerMod.Tests
         public void AHandleOnABladedWeaponIsAGripNotABlade()
         {
             Level level = Ready();
-            GameObject katana = Item(level, "Katana", headPos + new Vector3(-0.6f, 0.0f, 0.0f));
-            GameObject handle = level.Create("Handle", headPos + new Vector3(-0.15f, 0.0f, 0.0f), katana.transform);
-            handle.AddComponent<BoxCollider>().size = new Vector3(0.1f, 0.1f, 0.1f);
-            level.RightHand.transform.position = katana.transform.position;
-            level.RightHand.GrabbedTarget = katana.GetComponent<HVRGrabbable>();
-            level.Step();
-
-            level.RightHandRb.velocity = new Vector3(6.0f, 0.0f, 0.0f);
-            level.FirstEnemy.HeadRb.velocity = new Vector3(3.0f, 0.0f, 0.0f);
-            level.Step();
+            SwingPart(level, "Katana", "Handle");
 
             Assert.Contains("(ButtstockOrGrip)", Log);
         }
