@@ -15,7 +15,10 @@ namespace Il2CppActiveRagdoll
             Blunt,
             Hand,
             Slash,
+            Sharp,
             Stab,
+            Cut,
+            Pierce,
             Bullet,
             Dismember,
             Fire
