@@ -36,8 +36,8 @@ namespace HeadBreakerMod
                 prevPlayerHeadPos = playerHeadPos;
             }
 
-            UpdateHandGrab(leftHand, ref leftIsGrabbing, ref leftGrabbedPtr, ref leftGrabbedRoot, ref leftHoldingWall, ref leftHoldingSharp);
-            UpdateHandGrab(rightHand, ref rightIsGrabbing, ref rightGrabbedPtr, ref rightGrabbedRoot, ref rightHoldingWall, ref rightHoldingSharp);
+            UpdateHandGrab(leftHand, out leftIsGrabbing, out leftGrabbedPtr, out leftGrabbedRoot, out leftHoldingWall, out leftHoldingSharp);
+            UpdateHandGrab(rightHand, out rightIsGrabbing, out rightGrabbedPtr, out rightGrabbedRoot, out rightHoldingWall, out rightHoldingSharp);
         }
 
         private static Vector3 SampleVelocity(Rigidbody rb, Vector3 pos, Vector3 prevPos, float dt)
@@ -46,7 +46,7 @@ namespace HeadBreakerMod
             return (rb != null && !rb.isKinematic) ? rb.velocity : (pos - prevPos) / dt;
         }
 
-        private void UpdateHandGrab(HVRHandGrabber hand, ref bool isGrabbing, ref IntPtr grabbedPtr, ref Transform grabbedRoot, ref bool holdingWall, ref bool holdingSharp)
+        private void UpdateHandGrab(HVRHandGrabber hand, out bool isGrabbing, out IntPtr grabbedPtr, out Transform grabbedRoot, out bool holdingWall, out bool holdingSharp)
         {
             HVRGrabbable target = (hand != null && hand.IsGrabbing) ? hand.GrabbedTarget : null;
             isGrabbing = target != null;
