@@ -36,8 +36,8 @@ namespace HeadBreakerMod
                 prevPlayerHeadPos = playerHeadPos;
             }
 
-            UpdateHandGrab(leftHand, out leftIsGrabbing, out leftGrabbedPtr, out leftGrabbedRoot, out leftHoldingWall, out leftHoldingSharp);
-            UpdateHandGrab(rightHand, out rightIsGrabbing, out rightGrabbedPtr, out rightGrabbedRoot, out rightHoldingWall, out rightHoldingSharp);
+            UpdateHandGrab(leftHand, out leftIsGrabbing, ref leftGrabbedPtr, out leftGrabbedRoot, out leftHoldingWall, ref leftHoldingSharp);
+            UpdateHandGrab(rightHand, out rightIsGrabbing, ref rightGrabbedPtr, out rightGrabbedRoot, out rightHoldingWall, ref rightHoldingSharp);
         }
 
         private static Vector3 SampleVelocity(Rigidbody rb, Vector3 pos, Vector3 prevPos, float dt)
@@ -46,7 +46,7 @@ namespace HeadBreakerMod
             return (rb != null && !rb.isKinematic) ? rb.velocity : (pos - prevPos) / dt;
         }
 
-        private void UpdateHandGrab(HVRHandGrabber hand, out bool isGrabbing, out IntPtr grabbedPtr, out Transform grabbedRoot, out bool holdingWall, out bool holdingSharp)
+        private void UpdateHandGrab(HVRHandGrabber hand, out bool isGrabbing, ref IntPtr grabbedPtr, out Transform grabbedRoot, out bool holdingWall, ref bool holdingSharp)
         {
             HVRGrabbable target = (hand != null && hand.IsGrabbing) ? hand.GrabbedTarget : null;
             isGrabbing = target != null;
@@ -59,7 +59,9 @@ namespace HeadBreakerMod
                 return;
             }
 
-            grabbedPtr = ((Il2CppObjectBase)target).Pointer;
+            IntPtr targetPtr = ((Il2CppObjectBase)target).Pointer;
+            bool newTarget = targetPtr != grabbedPtr;
+            grabbedPtr = targetPtr;
 
             // The same root GetOrBuildColliderInfo takes as rootObj, so that held weapons match it.
             Rigidbody targetRb = target.GetComponentInParent<Rigidbody>();
@@ -68,6 +70,9 @@ namespace HeadBreakerMod
             // With wall climbing, anything without a moving body is climbed on rather than carried.
             holdingWall = target.Stationary || (isWallClimbActive && (targetRb == null || targetRb.isKinematic));
 
+            // The held item's colliders are classified once per grab rather than every physics
+            // step. A release clears grabbedPtr, so taking the same item again classifies it anew.
+            if (!newTarget) return;
             holdingSharp = false;
             Collider[] cols = grabbedRoot.GetComponentsInChildren<Collider>(true);
             for (int i = 0; i < cols.Length; i++)
