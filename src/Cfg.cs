@@ -190,9 +190,7 @@ namespace HeadBreakerMod
             // Headbutt breaks need both EnableHeadbuttBreak and EnableHeadbutt to be on. Either
             // one alone turns them off.
             FastEnableHeadbutt = EnableHeadbuttBreak.Value && EnableHeadbutt.Value;
-            // Kicks are enabled only while GuaranteedKickBreak is also on. Turning that toggle off
-            // disables kick breaks entirely rather than switching them to the chance settings.
-            FastEnableKick = EnableKickBreak.Value && GuaranteedKickBreak.Value;
+            FastEnableKick = EnableKickBreak.Value;
 
             // Hit counts are floored at 1, so a zero or negative setting becomes a single hit.
             FastWallMaxHits = Mathf.Max(1, WallSmashMaxHits.Value);
@@ -264,7 +262,9 @@ namespace HeadBreakerMod
             float resetR = FastHeadbuttRadius + 0.07f;
             FastHeadbuttResetRadiusSqr = resetR * resetR;
 
-            FastKickMaxHits = Mathf.Max(1, KickMaxHits.Value);
+            // GuaranteedKickBreak breaks the head on the first kick. Turned off, kicks follow the
+            // hit-count and chance settings.
+            FastKickMaxHits = GuaranteedKickBreak.Value ? 1 : Mathf.Max(1, KickMaxHits.Value);
             FastKickBaseChance = Mathf.Clamp01(KickBaseChance.Value);
             FastKickChanceStep = Mathf.Clamp01(KickChanceAddPerHit.Value);
             // Floored at 0.15 m, but has no upper limit.

@@ -48,20 +48,30 @@ namespace HeadBreakerMod.Tests
         }
 
         [Fact]
-        public void KicksNeedGuaranteedKickBreakAndHeadbuttsNeedEnableHeadbutt()
+        public void KicksFollowTheirCountWithoutGuaranteedKickBreakAndHeadbuttsNeedEnableHeadbutt()
         {
             Set(() =>
             {
                 Cfg.GuaranteedKickBreak.Value = false;
+                Cfg.KickMaxHits.Value = 2;
+                Cfg.KickBaseChance.Value = 0.0f;
                 Cfg.EnableHeadbutt.Value = false;
             });
             Level level = Ready();
 
             Kick(level.FirstEnemy.Head);
             Headbutt(level);
-
             Assert.False(level.FirstEnemy.HeadSlice.fractured);
             Assert.DoesNotContain("PlayerHeadbutt", Log);
+
+            level.Step(13);
+            Kick(level.FirstEnemy.Head);
+            Assert.True(level.FirstEnemy.HeadSlice.fractured);
+
+            Set(() => Cfg.GuaranteedKickBreak.Value = true);
+            Enemy second = new Enemy(level, headPos + new Vector3(0.0f, 0.0f, 1.0f));
+            Kick(second.Head);
+            Assert.True(second.HeadSlice.fractured);
         }
 
         [Fact]
