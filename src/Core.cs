@@ -1737,7 +1737,7 @@ namespace HeadBreakerMod
                 // Identity is compared on the native il2cpp pointer, matching how leftGrabbedPtr
                 // and rightGrabbedPtr are held. Hands that are holding a wall never count as
                 // holding the weapon.
-                IntPtr ptr = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)info.grabbable).Pointer;
+                IntPtr ptr = info.grabbable.Pointer;
                 if ((leftIsGrabbing && !leftHoldingWall && leftGrabbedPtr == ptr) ||
                     (rightIsGrabbing && !rightHoldingWall && rightGrabbedPtr == ptr)) return true;
             }
@@ -1864,7 +1864,7 @@ namespace HeadBreakerMod
             if (grabbables != null)
             {
                 for (int i = 0; i < grabbables.Length; i++)
-                    if (grabbables[i] != null) enemyGrabPtrs.Add(((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)grabbables[i]).Pointer);
+                    if (grabbables[i] != null) enemyGrabPtrs.Add(grabbables[i].Pointer);
             }
 
             List<Rigidbody> partRbs = new List<Rigidbody>();

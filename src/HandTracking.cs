@@ -1,7 +1,6 @@
 using System;
 using Il2CppHurricaneVR.Framework.Core;
 using Il2CppHurricaneVR.Framework.Core.Grabbers;
-using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine;
 
 namespace HeadBreakerMod
@@ -59,7 +58,7 @@ namespace HeadBreakerMod
                 return;
             }
 
-            IntPtr targetPtr = ((Il2CppObjectBase)target).Pointer;
+            IntPtr targetPtr = target.Pointer;
             bool newTarget = targetPtr != grabbedPtr;
             grabbedPtr = targetPtr;
 
