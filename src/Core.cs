@@ -755,10 +755,10 @@ namespace HeadBreakerMod
                 if (info == null || info.isStaticWallSurface) continue;
 
                 Rigidbody weaponRb;
-                bool isBluntPrimaryData;
-                if (IsBluntWeaponOrPropCached(col, info, out weaponRb, out isBluntPrimaryData))
+                bool isHeldOrKinematicBlunt;
+                if (IsBluntWeaponOrPropCached(col, info, out weaponRb, out isHeldOrKinematicBlunt))
                 {
-                    if (!isBluntPrimaryData && !Cfg.FastEnableThrownObject) continue;
+                    if (!isHeldOrKinematicBlunt && !Cfg.FastEnableThrownObject) continue;
 
                     float physicsWeaponSpeed = 0.0f;
                     if (weaponRb != null)
@@ -772,7 +772,7 @@ namespace HeadBreakerMod
                         catch { }
                     }
 
-                    if (isBluntPrimaryData)
+                    if (isHeldOrKinematicBlunt)
                     {
                         physicsWeaponSpeed = Mathf.Max(physicsWeaponSpeed, GetWeaponHandSpeed(info, headPos, 1.25f));
                     }
@@ -781,21 +781,21 @@ namespace HeadBreakerMod
                     // the weapon's measured speed stands in.
                     float weaponDeceleration = (weaponRb != null) ? (weaponRb.velocity - track.prevVelocity).magnitude : physicsWeaponSpeed;
                     float combinedWeaponSpeed = Mathf.Max(physicsWeaponSpeed, weaponDeceleration);
-                    float heavyThreshold = isBluntPrimaryData ? Cfg.FastHeavyMinSpeed : Cfg.FastThrownHeavySpeed;
+                    float heavyThreshold = isHeldOrKinematicBlunt ? Cfg.FastHeavyMinSpeed : Cfg.FastThrownHeavySpeed;
 
-                    Vector3 impactDirFallback = (weaponRb != null && weaponRb.velocity.sqrMagnitude > 0.1f) ? weaponRb.velocity.normalized : ((curVel.sqrMagnitude > 0.1f) ? curVel.normalized : GetDominantHandDirection());
+                    Vector3 impactDir = (weaponRb != null && weaponRb.velocity.sqrMagnitude > 0.1f) ? weaponRb.velocity.normalized : ((curVel.sqrMagnitude > 0.1f) ? curVel.normalized : GetDominantHandDirection());
 
                     if (combinedWeaponSpeed >= heavyThreshold && headDeceleration >= Cfg.FastHeavyMinDelta)
                     {
-                        if (!isBluntPrimaryData || Cfg.FastEnableHeavyWeapon)
+                        if (!isHeldOrKinematicBlunt || Cfg.FastEnableHeavyWeapon)
                         {
-                            RegisterHeavyHeadHit(track, headPos, impactDirFallback, isBluntPrimaryData ? "HeavyBluntWeapon" : "ThrownObject");
+                            RegisterHeavyHeadHit(track, headPos, impactDir, isHeldOrKinematicBlunt ? "HeavyBluntWeapon" : "ThrownObject");
                             return;
                         }
                     }
-                    else if (isBluntPrimaryData && Cfg.FastEnableLightWeapon && combinedWeaponSpeed >= Cfg.FastLightMinSpeed && headDeceleration >= Cfg.FastLightMinDelta)
+                    else if (isHeldOrKinematicBlunt && Cfg.FastEnableLightWeapon && combinedWeaponSpeed >= Cfg.FastLightMinSpeed && headDeceleration >= Cfg.FastLightMinDelta)
                     {
-                        RegisterLightHeadHit(track, headPos, impactDirFallback, "LightBluntWeapon");
+                        RegisterLightHeadHit(track, headPos, impactDir, "LightBluntWeapon");
                         return;
                     }
                 }
@@ -1080,7 +1080,7 @@ namespace HeadBreakerMod
                 // carrying relativeVelocity, 3 is the damage type, and 4 is the contact. Missing
                 // slots fall back to zero or null.
                 float damage = __args.Length > 0 ? ToFloat(__args[0]) : 0.0f;
-                object otherColliderObj = __args.Length > 1 ? __args[1] : null;
+                object collisionObj = __args.Length > 1 ? __args[1] : null;
                 object typeObj = __args.Length > 3 ? __args[3] : null;
                 object contactObj = __args.Length > 4 ? __args[4] : null;
 
@@ -1112,16 +1112,16 @@ namespace HeadBreakerMod
                 Vector3 contactPoint = Vector3.zero;
                 bool hasUsableContactPoint = false;
 
-                Collision absoluteCollision = otherColliderObj as Collision;
-                if (absoluteCollision != null)
+                Collision collision = collisionObj as Collision;
+                if (collision != null)
                 {
-                    rv = absoluteCollision.relativeVelocity;
-                    other = absoluteCollision.collider;
+                    rv = collision.relativeVelocity;
+                    other = collision.collider;
                     try
                     {
-                        if (absoluteCollision.contactCount > 0)
+                        if (collision.contactCount > 0)
                         {
-                            contactPoint = absoluteCollision.GetContact(0).point;
+                            contactPoint = collision.GetContact(0).point;
                             hasUsableContactPoint = contactPoint.sqrMagnitude > 0.0001f;
                         }
                     }
@@ -1129,7 +1129,7 @@ namespace HeadBreakerMod
                 }
                 else
                 {
-                    TryGetVector3Member(otherColliderObj, "relativeVelocity", out rv);
+                    TryGetVector3Member(collisionObj, "relativeVelocity", out rv);
                 }
 
                 int otherColId = other != null ? other.GetInstanceID() : 0;
@@ -1246,10 +1246,10 @@ namespace HeadBreakerMod
                 if (info != null)
                 {
                     Rigidbody weaponRb;
-                    bool isPrimaryBlunt;
-                    if (Instance.IsBluntWeaponOrPropCached(other, info, out weaponRb, out isPrimaryBlunt))
+                    bool isHeldOrKinematicBlunt;
+                    if (Instance.IsBluntWeaponOrPropCached(other, info, out weaponRb, out isHeldOrKinematicBlunt))
                     {
-                        if (!isPrimaryBlunt && !Cfg.FastEnableThrownObject) return;
+                        if (!isHeldOrKinematicBlunt && !Cfg.FastEnableThrownObject) return;
                         if (weaponRb != null)
                         {
                             try
@@ -1260,18 +1260,18 @@ namespace HeadBreakerMod
                             catch { }
                         }
 
-                        float heavyThreshold = isPrimaryBlunt ? Cfg.FastHeavyMinSpeed : Cfg.FastThrownHeavySpeed;
+                        float heavyThreshold = isHeldOrKinematicBlunt ? Cfg.FastHeavyMinSpeed : Cfg.FastThrownHeavySpeed;
                         // Damage of 24 or more counts as heavy even when speed is low. A
                         // heavy-speed blunt hit with heavy weapons disabled registers nothing,
                         // because the light branch is an else.
                         if (resolvedSpeed >= heavyThreshold || damage >= HIT_DETECTED_HEAVY_DAMAGE)
                         {
-                            if (!isPrimaryBlunt || Cfg.FastEnableHeavyWeapon)
+                            if (!isHeldOrKinematicBlunt || Cfg.FastEnableHeavyWeapon)
                             {
-                                Instance.RegisterHeavyHeadHit(track, impactPoint, impactDir, isPrimaryBlunt ? "HitDetected_BluntHeavy" : "HitDetected_ThrownObject");
+                                Instance.RegisterHeavyHeadHit(track, impactPoint, impactDir, isHeldOrKinematicBlunt ? "HitDetected_BluntHeavy" : "HitDetected_ThrownObject");
                             }
                         }
-                        else if (isPrimaryBlunt && Cfg.FastEnableLightWeapon && (resolvedSpeed >= Cfg.FastLightMinSpeed || damage >= 3.0f))
+                        else if (isHeldOrKinematicBlunt && Cfg.FastEnableLightWeapon && (resolvedSpeed >= Cfg.FastLightMinSpeed || damage >= 3.0f))
                         {
                             Instance.RegisterLightHeadHit(track, impactPoint, impactDir, "HitDetected_BluntLight");
                         }
@@ -1614,10 +1614,10 @@ namespace HeadBreakerMod
                 else if (hasSharpManager && !isNativeBlunt) isSharpBlade = true;
             }
 
-            bool isBluntWeaponData = !isSharpBlade && (isNativeBlunt || isNamedBlunt);
+            bool isBluntWeapon = !isSharpBlade && (isNativeBlunt || isNamedBlunt);
 
             bool isFirearmOrGripPart = false;
-            if (!isSharpBlade && !isBluntWeaponData)
+            if (!isSharpBlade && !isBluntWeapon)
             {
                 if (isHandlePartName)
                 {
@@ -1645,7 +1645,7 @@ namespace HeadBreakerMod
             // A static wall is anything that is not a weapon or grip part and has no rigidbody, or
             // a kinematic one that is not a movable grabbable. Roots whose name starts with
             // "mahito" never count as walls.
-            if (!isDynamicBody && !isSharpBlade && !isBluntWeaponData && !isFirearmOrGripPart && !rootName.StartsWith("mahito"))
+            if (!isDynamicBody && !isSharpBlade && !isBluntWeapon && !isFirearmOrGripPart && !rootName.StartsWith("mahito"))
             {
                 if (attachedRb == null)
                 {
