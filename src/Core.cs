@@ -1445,10 +1445,9 @@ namespace HeadBreakerMod
                     if (radialDir.sqrMagnitude < 0.001f) radialDir = UnityEngine.Random.onUnitSphere;
                     radialDir.Normalize();
 
-                    // The constants also serve as mixing weights: 0.55 along the hit, 0.45 outward
-                    // from the impact point and 0.20 upward, normalized. The push is then 3–7 m/s
-                    // of instant velocity change.
-                    Vector3 combinedScatterDir = (impactDir * 0.55f + radialDir * CHUNK_SCATTER_RADIUS + Vector3.up * HEAD_OVERLAP_RADIUS).normalized;
+                    // Mixing weights: 0.55 along the hit, 0.45 outward from the impact point and
+                    // 0.20 upward, normalized. The push is then 3–7 m/s of instant velocity change.
+                    Vector3 combinedScatterDir = (impactDir * 0.55f + radialDir * 0.45f + Vector3.up * 0.20f).normalized;
                     rb.AddForce(combinedScatterDir * UnityEngine.Random.Range(CHUNK_SCATTER_FORCE_MIN, CHUNK_SCATTER_FORCE_MAX), ForceMode.VelocityChange);
                 }
             }
