@@ -30,8 +30,8 @@ namespace HeadBreakerMod
         public static MelonPreferences_Entry<float> WallSmashHardBonusChance;
 
         /// <summary>
-        /// This per-hit chance table and the base-plus-step entries at 27–30 are separate settings,
-        /// and both are copied into the cache.
+        /// This per-hit chance table and the WallSmash base-plus-step entries above are separate
+        /// settings, and both are copied into the cache.
         /// </summary>
         public static MelonPreferences_Entry<float> WallSmashChance1st;
         public static MelonPreferences_Entry<float> WallSmashChance1stHard;
