@@ -102,7 +102,7 @@ namespace HeadBreakerMod
             public bool isDynamicBody;
             public Rigidbody attachedRb;
             public GameObject rootObj;
-            public Il2CppHurricaneVR.Framework.Core.HVRGrabbable grabbable;
+            public HVRGrabbable grabbable;
         }
 
         /// <summary>
@@ -1871,7 +1871,7 @@ namespace HeadBreakerMod
             // bodyParts is read by reflection. bodyPartRbs and bodyPartNames stay index-aligned
             // because entries are added to both together.
             object bodyParts = GetMemberValue(stick, "bodyParts");
-            if (bodyParts is System.Collections.IEnumerable bodyPartsList)
+            if (bodyParts is IEnumerable bodyPartsList)
             {
                 foreach (object partObj in bodyPartsList)
                 {
@@ -2062,7 +2062,7 @@ namespace HeadBreakerMod
         {
             try
             {
-                string currentDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                string currentDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 if (string.IsNullOrEmpty(currentDir)) return;
                 string soundFolder = Path.Combine(currentDir, SOUND_FOLDER_NAME);
                 // The folder is created next to the mod assembly. The sound is used only if the
